@@ -33,7 +33,7 @@ namespace NorriTia.RESTAPIWrapper
 
             var domainConfigExists = !string.IsNullOrEmpty(
                 DomainStorage.GetAllDomainFolders()
-                .FirstOrDefault(f => f.EndsWith(@"\" + hostName)));
+                .FirstOrDefault(f => f.EndsWith(System.IO.Path.DirectorySeparatorChar + hostName)));
 
             // See if domain wrapper has been configured for this host name.
             if (domainConfigExists)
