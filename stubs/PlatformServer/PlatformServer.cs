@@ -51,6 +51,7 @@ namespace PlatformServer
         private static readonly string[] Scopes = { "openid", "offline_access", "http://www.platform.example/dataplatform/scopes/all" };
         private readonly object _sync = new object();
         private readonly HttpListener _listener = new HttpListener();
+        private volatile bool _stopped;
         private readonly Dictionary<string, List<JObject>> _tables = new Dictionary<string, List<JObject>>(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string, byte[]> _fileData = new Dictionary<string, byte[]>();
         private readonly Dictionary<string, Token> _tokens = new Dictionary<string, Token>();
@@ -76,14 +77,14 @@ namespace PlatformServer
             _listener.Start();
             new Thread(() =>
             {
-                while (_listener.IsListening)
+                while (!_stopped)
                 {
                     try
                     {
                         var context = _listener.GetContext();
                         ThreadPool.QueueUserWorkItem(_ => Handle(context));
                     }
-                    catch (Exception) when (!_listener.IsListening)
+                    catch (Exception) when (_stopped)
                     {
                     }
                 }
@@ -92,6 +93,7 @@ namespace PlatformServer
 
         public void Dispose()
         {
+            _stopped = true;
             _listener.Close();
         }
 

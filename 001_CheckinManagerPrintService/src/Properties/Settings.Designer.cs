@@ -47,5 +47,20 @@ namespace CheckinManager.PrintService.Properties
                 this["AllowedOrigin"] = value;
             }
         }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string DomainHostName
+        {
+            get
+            {
+                return ((string)(this["DomainHostName"]));
+            }
+            set
+            {
+                this["DomainHostName"] = value;
+            }
+        }
     }
 }
