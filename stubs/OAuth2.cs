@@ -66,7 +66,9 @@ namespace DotNetOpenAuth.OAuth2
             query["client_id"] = _clientId;
             query["redirect_uri"] = returnTo.AbsoluteUri;
             query["scope"] = string.Join(" ", scope);
-            HttpContext.Current.Response.Redirect(new UriBuilder(_server.AuthorizationEndpoint) { Query = query.ToString() }.Uri.AbsoluteUri, false);
+            var response = HttpContext.Current.Response;
+            response.StatusCode = 302;
+            response.RedirectLocation = new UriBuilder(_server.AuthorizationEndpoint) { Query = query.ToString() }.Uri.AbsoluteUri;
         }
 
         /// <summary>Exchanges the callback's code for a token; null when the request carries no code.</summary>
