@@ -26,6 +26,12 @@ namespace BackEnd.Tests
     {
         public readonly List<List<string>> Jobs = new List<List<string>>();
 
+        public RecordingPrinterProvider()
+        {
+            // The labels still go to the PDF queue's settings: its paper sizes.
+            Labels.EnsurePdfQueue();
+        }
+
         public IEnumerable<string> GetPrinterList() { return new[] { "PDF" }; }
 
         public IEnumerable<PrinterDescription> GetPrinterDescriptions() { throw new NotSupportedException(); }
