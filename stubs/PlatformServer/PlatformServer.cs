@@ -200,7 +200,7 @@ namespace PlatformServer
                     }
                     return Update("Users", (JArray)ReadJson(request));
                 case "recurrence":
-                    return new JArray(Sequence(query).Select(d => d.ToString("s", CultureInfo.InvariantCulture)));
+                    return new JArray(Sequence(k => query[k]).Select(d => d.ToString("s", CultureInfo.InvariantCulture)));
             }
             throw new ApiException(HttpStatusCode.NotFound, "No route for " + path);
         }
@@ -343,7 +343,8 @@ namespace PlatformServer
             {
                 var source = Find(table, segments[2]);
                 var body = ReadJson(request);
-                var dates = body.Type == JTokenType.Object ? Sequence(body.ToObject<Dictionary<string, string>>().ToDictionary(p => "$" + p.Key.ToLowerInvariant(), p => p.Value)) : new List<DateTime> { DateTime.Today };
+                var pattern = body.Type == JTokenType.Object ? body.ToObject<Dictionary<string, string>>().ToDictionary(p => "$" + p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase) : null;
+                var dates = pattern != null ? Sequence(k => pattern.TryGetValue(k, out string v) ? v : null) : new List<DateTime> { DateTime.Today };
                 return Select(Create(table, new JArray(dates.Select(d => source.DeepClone()))), query["$select"]);
             }
             if (segments.Length == 3 && segments[2] == "get" && method == "POST")
@@ -539,23 +540,12 @@ namespace PlatformServer
         /// Dates from $startdate (default 1 January this year) every $interval days, weeks, months
         /// or years by $type, up to $enddate (default 31 December) or $totalOccurrences.
         /// </summary>
-        private static List<DateTime> Sequence(IDictionary<string, string> query)
-        {
-            Func<string, string> get = k => query.TryGetValue(k, out string v) ? v : null;
-            return Sequence(get);
-        }
-
-        private static List<DateTime> Sequence(NameValueCollection query)
-        {
-            return Sequence(k => query[k]);
-        }
-
         private static List<DateTime> Sequence(Func<string, string> get)
         {
             var interval = ToInt(get("$interval")) ?? 1;
             var start = get("$startdate") == null ? new DateTime(DateTime.Today.Year, 1, 1) : DateTime.Parse(get("$startdate"), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
             var end = get("$enddate") == null ? new DateTime(start.Year, 12, 31) : DateTime.Parse(get("$enddate"), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
-            var total = ToInt(get("$totaloccurrences") ?? get("$totalOccurrences")) ?? int.MaxValue;
+            var total = ToInt(get("$totalOccurrences")) ?? int.MaxValue;
             Func<DateTime, int, DateTime> step;
             switch ((get("$type") ?? string.Empty).ToLowerInvariant())
             {
