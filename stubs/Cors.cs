@@ -16,9 +16,7 @@ namespace System.Web.Cors
     public class CorsPolicy
     {
         public bool AllowAnyHeader { get; set; }
-        public bool AllowAnyMethod { get; set; }
         public bool AllowAnyOrigin { get; set; }
-        public IList<string> Headers { get; } = new List<string>();
         public IList<string> Methods { get; } = new List<string>();
         public IList<string> Origins { get; } = new List<string>();
     }
@@ -70,7 +68,7 @@ namespace System.Web.Cors
             var result = new CorsResult();
             if (TryValidateOrigin(requestContext, policy, result) && requestContext.IsPreflight)
             {
-                if (policy.AllowAnyMethod || policy.Methods.Contains(requestContext.AccessControlRequestMethod, StringComparer.OrdinalIgnoreCase))
+                if (policy.Methods.Contains(requestContext.AccessControlRequestMethod, StringComparer.OrdinalIgnoreCase))
                 {
                     result.AllowedMethods.Add(requestContext.AccessControlRequestMethod);
                 }
@@ -78,7 +76,7 @@ namespace System.Web.Cors
                 {
                     result.ErrorMessages.Add("The method '" + requestContext.AccessControlRequestMethod + "' is not allowed.");
                 }
-                if (policy.AllowAnyHeader || requestContext.AccessControlRequestHeaders.All(h => policy.Headers.Contains(h, StringComparer.OrdinalIgnoreCase)))
+                if (policy.AllowAnyHeader || requestContext.AccessControlRequestHeaders.Count == 0)
                 {
                     foreach (var header in requestContext.AccessControlRequestHeaders)
                     {

@@ -79,10 +79,9 @@ namespace DotNetOpenAuth.OAuth2
             {
                 return null;
             }
-            var query = HttpUtility.ParseQueryString(request.Url.Query);
-            query.Remove("code");
-            query.Remove("state");
-            var redirectUri = new UriBuilder(request.Url) { Query = query.ToString() }.Uri.AbsoluteUri;
+            var url = new Uri(request.Url, request.RawUrl);
+            var query = string.Join("&", url.Query.TrimStart('?').Split('&').Where(p => p.Split('=')[0] != "code"));
+            var redirectUri = url.GetLeftPart(UriPartial.Path) + (query.Length > 0 ? "?" + query : "");
             return RequestToken(new Dictionary<string, string> { { "grant_type", "authorization_code" }, { "code", code }, { "redirect_uri", redirectUri } }, new AuthorizationState());
         }
 

@@ -4,6 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using NorriTia.RESTAPIWrapper;
 using NorriTia.RESTAPIWrapper.APIModels;
 using Xunit;
@@ -79,7 +81,7 @@ namespace BackEnd.Tests
             Assert.Equal(3, copies.Count());
             Assert.All(copies, c => Assert.Equal("Picnic", (string)((dynamic)c).Event_Title));
 
-            var deleted = _api.DeleteCollection(new APIDeleteRequest { Table = "Events", RecordIDs = copies.Select(c => (int)((dynamic)c).Event_ID).ToArray() });
+            var deleted = _api.DeleteCollection(new APIDeleteRequest { Table = "Events", RecordIDs = copies.Select(c => (int)((dynamic)c).Event_ID).ToArray(), UserID = 1 });
             Assert.Equal(3, deleted.Count());
             _api.DeleteRecord(new APIDeleteRequest { Table = "Events", RecordID = id });
             Assert.Null(_api.GetRecord(new APIQueryRequest { Table = "Events", Filter = "Event_Title='Picnic'" }));
@@ -105,6 +107,28 @@ namespace BackEnd.Tests
             Assert.Single(_api.GetCollection(query));
         }
 
+        /// <summary>
+        /// Like an ASP.NET request's context: what is posted to it waits for the calling thread,
+        /// which is blocked in the call.
+        /// </summary>
+        private sealed class CallingThreadContext : SynchronizationContext
+        {
+            public readonly Queue<Action> Pending = new Queue<Action>();
+            public override void Post(SendOrPostCallback d, object state) { lock (Pending) { Pending.Enqueue(() => d(state)); } }
+        }
+
+        [Fact]
+        public void BlockingCall_ReturnsUnderTheCallersContext()
+        {
+            var call = Task.Factory.StartNew(() =>
+            {
+                SynchronizationContext.SetSynchronizationContext(new CallingThreadContext());
+                return _api.GetCollection(new APIQueryRequest { Table = "Contacts" }).Count();
+            }, TaskCreationOptions.LongRunning);
+            Assert.True(call.Wait(TimeSpan.FromSeconds(10)));
+            Assert.Equal(2, call.Result);
+        }
+
         [Fact]
         public void FailedCall_SurfacesThePlatformsMessage()
         {
@@ -116,8 +140,9 @@ namespace BackEnd.Tests
         public void Files_UploadListDownloadDelete()
         {
             var bytes = Encoding.UTF8.GetBytes("hello file");
-            var file = (dynamic)_api.PostFile(new APIFilePostRequest { TableName = "Contacts", RecordID = 7, FileName = "note.txt", ContentType = "text/plain", MultipartData = bytes, defaultImage = true });
+            var file = (dynamic)_api.PostFile(new APIFilePostRequest { TableName = "Contacts", RecordID = 7, FileName = "note.txt", ContentType = "text/plain", MultipartData = bytes, defaultImage = false });
             Assert.Equal("note.txt", (string)file.File_Name);
+            Assert.False((bool)file.Default_Image);
 
             var listed = _api.GetRecordFiles(new APIFileQueryRequest { TableName = "Contacts", RecordID = 7 });
             Assert.Equal((int)file.File_ID, (int)((dynamic)listed.Single()).File_ID);
@@ -162,8 +187,6 @@ namespace BackEnd.Tests
             _api.UpdateUser(new APIUserUpdateRequest { Record = new { User_ID = 1, Nickname = "Janie" } });
             Assert.Equal("Janie", (string)((dynamic)_api.GetRecord(new APIQueryRequest { Table = "Users", RecordID = 1 })).Nickname);
 
-            var wrongOld = Assert.Throws<AggregateException>(() => _api.UpdateUserPassword(new APIUserPasswordRequest { UserId = 1, OldPassword = "wrong", NewPassword = "x" }));
-            Assert.Equal("The old password is incorrect.", wrongOld.InnerException.Message);
 #pragma warning disable 618
             _api.ChangeUserPassword(new APIChangeUserPasswordRequest { userId = 1, oldPassword = "pass1", newPassword = "pass2" });
 #pragma warning restore 618

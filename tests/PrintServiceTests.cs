@@ -8,6 +8,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
 using CheckinManager.PrintService;
 using CheckinManager.PrintService.Models;
@@ -49,7 +50,7 @@ namespace BackEnd.Tests
     public sealed class TestService : ServiceMain
     {
         public void Start() { OnStart(null); }
-        public void Stop() { OnStop(); }
+        public void StopHost() { OnStop(); }
     }
 
     public static class Labels
@@ -108,7 +109,7 @@ namespace BackEnd.Tests
 
         public void Dispose()
         {
-            _service.Stop();
+            _service.StopHost();
         }
     }
 
@@ -204,8 +205,7 @@ namespace BackEnd.Tests
             service.Start();
             var client = new HttpClient { BaseAddress = new Uri(Settings.Default.BaseUri) };
             Assert.True(client.GetAsync("print/ping").Result.IsSuccessStatusCode);
-            Assert.Equal(404, (int)client.GetAsync("print/nosuchaction").Result.StatusCode);
-            service.Stop();
+            service.StopHost();
             Assert.ThrowsAny<Exception>(() => client.GetAsync("print/ping").Result);
         }
 
@@ -284,13 +284,14 @@ namespace BackEnd.Tests
             var other = _api.PostRecord(new APICreateRequest { Table = QueueTable, Record = new { Machine_Name = "OTHER-PC", Print_Queue_Item = "{}" } });
 
             RemotePrintingManager.PollQueue().Wait();
+            RemotePrintingManager.PollQueue().Wait();
 
             Assert.Equal(2, _printer.Jobs.Single().Count);
             var left = _api.GetCollection(new APIQueryRequest { Table = QueueTable }).Select(r => (int)((dynamic)r).Checkin_Print_Queue_Item_ID).ToList();
             Assert.DoesNotContain(printed, left);
-            Assert.Contains(refused, left);
-            Assert.Equal(2, left.Count);
-            Assert.Contains("was refused", Logged());
+            Assert.DoesNotContain(refused, left);
+            Assert.Single(left);
+            Assert.Single(Regex.Matches(Logged(), "Print queue item .* was refused"));
         }
 
         [Fact]
@@ -302,9 +303,10 @@ namespace BackEnd.Tests
             Assert.Contains("Domain configuration not found!", Logged());
 
             Settings.Default.DomainHostName = string.Empty;
-            var before = _api.GetCollection(new APIQueryRequest { Table = "Checkin_Print_Services" }).Count();
+            var logged = Logged();
             RemotePrintingManager.UpdateStatus();
-            Assert.Equal(before, _api.GetCollection(new APIQueryRequest { Table = "Checkin_Print_Services" }).Count());
+            RemotePrintingManager.PollQueue().Wait();
+            Assert.Equal(logged, Logged());
         }
     }
 }

@@ -10,7 +10,9 @@ namespace BackEnd.Tests
 {
     public class SignInTests
     {
-        private const string Callback = "http://localhost/example/Callback.ashx";
+        private const string CallbackPath = "http://localhost/example/Callback.ashx";
+        // The code exchange must send this escaped query back as the authorize step sent it.
+        private const string Callback = CallbackPath + "?returnUrl=%2Fapp%2Fhome&name=J%20Doe";
 
         public SignInTests()
         {
@@ -40,7 +42,7 @@ namespace BackEnd.Tests
             using (var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }))
             {
                 var location = client.GetAsync(redirect).Result.Headers.Location;
-                Assert.StartsWith(Callback + "?code=", location.ToString());
+                Assert.StartsWith(Callback + "&code=", location.AbsoluteUri);
                 return location.Query.TrimStart('?');
             }
         }
@@ -97,18 +99,19 @@ namespace BackEnd.Tests
         {
             var manager = Manager("signin");
             var query = SignInRedirect(manager);
-            var user = manager.Authenticate(new HttpRequestWrapper(new HttpRequest("", Callback, query)));
+            var user = manager.Authenticate(new HttpRequestWrapper(new HttpRequest("", CallbackPath, query)));
             Assert.Equal("jdoe", user.UserName);
 
-            Assert.Null(manager.GetPlatformUserAuthorizationState(new HttpRequestWrapper(new HttpRequest("", Callback, ""))));
-            var state = manager.GetPlatformUserAuthorizationState(new HttpRequestWrapper(new HttpRequest("", Callback, SignInRedirect(manager))));
+            Assert.Null(manager.GetPlatformUserAuthorizationState(new HttpRequestWrapper(new HttpRequest("", CallbackPath, ""))));
+            var state = manager.GetPlatformUserAuthorizationState(new HttpRequestWrapper(new HttpRequest("", CallbackPath, SignInRedirect(manager))));
             var firstToken = state.AccessToken;
             Assert.True(manager.RefreshPlatformUserAuthorizationState(state));
             Assert.NotEqual(firstToken, state.AccessToken);
 
-            var code = HttpUtility.ParseQueryString(SignInRedirect(manager))["code"];
-            Assert.Null(manager.VerifyAuthorizationCode(code, new Uri("http://localhost/other")));
-            Assert.Equal(1, manager.VerifyAuthorizationCodeAsync(HttpUtility.ParseQueryString(SignInRedirect(manager))["code"], new Uri(Callback)).Result.UserId);
+            string Code() => HttpUtility.ParseQueryString(SignInRedirect(manager))["code"];
+            Assert.Null(manager.VerifyAuthorizationCode(Code(), new Uri(CallbackPath)));
+            Assert.Equal(1, manager.VerifyAuthorizationCode(Code(), new Uri(Callback)).UserId);
+            Assert.Equal(1, manager.VerifyAuthorizationCodeAsync(Code(), new Uri(Callback)).Result.UserId);
         }
     }
 }

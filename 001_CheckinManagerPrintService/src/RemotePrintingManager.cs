@@ -76,7 +76,7 @@ namespace CheckinManager.PrintService
                 var api = PowerApi.CreateApiClient(hostName);
                 foreach (dynamic row in await api.GetCollectionAsync(new APIQueryRequest { Table = QueueTable, Filter = MachineFilter }))
                 {
-                    // An item that fails stays queued and is logged; the others go on.
+                    // Each item is handled once: an item that fails is logged and removed too; the others go on.
                     try
                     {
                         var item = new JavaScriptSerializer().Deserialize<PrintQueueItem>((string)row.Print_Queue_Item);
@@ -85,12 +85,12 @@ namespace CheckinManager.PrintService
                             throw new InvalidOperationException(string.Format(CultureInfo.InvariantCulture, "Print queue item {0} was refused: it needs a printer name and validly signed labels.", item.ItemUniqueId));
                         }
                         LabelPrinter.Print(item.PrintRequest);
-                        await api.DeleteRecordAsync(new APIDeleteRequest { Table = QueueTable, RecordID = (int)row[QueueKey] });
                     }
                     catch (Exception e)
                     {
                         EventLogHelper.Write(e);
                     }
+                    await api.DeleteRecordAsync(new APIDeleteRequest { Table = QueueTable, RecordID = (int)row[QueueKey] });
                 }
             }
             catch (Exception e)

@@ -35,7 +35,7 @@ namespace NorriTia.RESTAPIWrapper
                 additionalParams += string.Format(CultureInfo.InvariantCulture, "&$userId={0}", UserID);
             }
 
-            return result + additionalParams.Trim('&').Trim('?');
+            return result + (RecordIDs != null ? additionalParams : additionalParams.Trim('&').Trim('?'));
         }
     }
 }

@@ -63,7 +63,7 @@ namespace NorriTia.RESTAPIWrapper
             // Add default flag.
             if (this.defaultImage.HasValue)
             {
-                additionalParams += string.Format(CultureInfo.InvariantCulture, "$default=true&");
+                additionalParams += string.Format(CultureInfo.InvariantCulture, "$default={0}&", this.defaultImage.Value ? "true" : "false");
             }
 
             // Add parameter to resize longest dimension.

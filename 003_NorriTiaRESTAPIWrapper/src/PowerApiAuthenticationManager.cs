@@ -125,7 +125,7 @@ namespace NorriTia.RESTAPIWrapper {
             formPost["code"] = code;
             // RedirectUri is not null-checked. Under OAuth it has to match the redirect URI sent
             // with the authorization request.
-            formPost["redirect_uri"] = RedirectUri.ToString();
+            formPost["redirect_uri"] = RedirectUri.AbsoluteUri;
             using (var webClient = new HttpClient()) {
                 // POST data to the token URL
                 using (var response = webClient.PostAsync(EndpointProvider.Domain.TokenUrl, new FormUrlEncodedContent(formPost)).Result) {
@@ -160,7 +160,7 @@ namespace NorriTia.RESTAPIWrapper {
             formPost["grant_type"] = "authorization_code";
             formPost["scope"] = String.Join(" ", EndpointProvider.Domain.OAuthDiscoveryModel.scopes_supported);
             formPost["code"] = code;
-            formPost["redirect_uri"] = RedirectUri.ToString();
+            formPost["redirect_uri"] = RedirectUri.AbsoluteUri;
 
             // This sets a process-wide setting, enabling TLS 1.0, 1.1 and 1.2 for every later
             // connection in the AppDomain, not just this request.

@@ -64,7 +64,7 @@ namespace NorriTia.RESTAPIWrapper
                     return cached;
                 }
             }
-            var result = AsList(await SendAsync(HttpMethod.Get, url));
+            var result = AsList(await SendAsync(HttpMethod.Get, url).ConfigureAwait(false));
             if (query.Cached)
             {
                 Cache.Set(key, result);
@@ -82,7 +82,7 @@ namespace NorriTia.RESTAPIWrapper
         /// </summary>
         public async Task<object> GetRecordAsync(APIQueryRequest query)
         {
-            return (await GetCollectionAsync(query)).FirstOrDefault();
+            return (await GetCollectionAsync(query).ConfigureAwait(false)).FirstOrDefault();
         }
 
         public IEnumerable<object> GetCollectionPost(APIPostQueryRequest query)
@@ -92,7 +92,7 @@ namespace NorriTia.RESTAPIWrapper
 
         public async Task<IEnumerable<object>> GetCollectionPostAsync(APIPostQueryRequest query)
         {
-            return AsList(await SendAsync(HttpMethod.Post, query.BuildUrl(), query.BuildParameters()));
+            return AsList(await SendAsync(HttpMethod.Post, query.BuildUrl(), query.BuildParameters()).ConfigureAwait(false));
         }
 
         public object PostRecord(APICreateRequest request)
@@ -102,7 +102,7 @@ namespace NorriTia.RESTAPIWrapper
 
         public async Task<object> PostRecordAsync(APICreateRequest request)
         {
-            return AsList(await SendAsync(HttpMethod.Post, request.BuildURL(), new[] { request.Record })).FirstOrDefault();
+            return AsList(await SendAsync(HttpMethod.Post, request.BuildURL(), new[] { request.Record }).ConfigureAwait(false)).FirstOrDefault();
         }
 
         public IEnumerable<object> PostCollection(APICreateRequest request)
@@ -112,7 +112,7 @@ namespace NorriTia.RESTAPIWrapper
 
         public async Task<IEnumerable<object>> PostCollectionAsync(APICreateRequest request)
         {
-            return AsList(await SendAsync(HttpMethod.Post, request.BuildURL(), request.Records));
+            return AsList(await SendAsync(HttpMethod.Post, request.BuildURL(), request.Records).ConfigureAwait(false));
         }
 
         public object PutRecord(APIUpdateRequest request)
@@ -122,7 +122,7 @@ namespace NorriTia.RESTAPIWrapper
 
         public async Task<object> PutRecordAsync(APIUpdateRequest request)
         {
-            return AsList(await SendAsync(HttpMethod.Put, request.BuildURL(), new[] { request.Record })).FirstOrDefault();
+            return AsList(await SendAsync(HttpMethod.Put, request.BuildURL(), new[] { request.Record }).ConfigureAwait(false)).FirstOrDefault();
         }
 
         public IEnumerable<object> PutCollection(APIUpdateRequest request)
@@ -132,7 +132,7 @@ namespace NorriTia.RESTAPIWrapper
 
         public async Task<IEnumerable<object>> PutCollectionAsync(APIUpdateRequest request)
         {
-            return AsList(await SendAsync(HttpMethod.Put, request.BuildURL(), request.Records));
+            return AsList(await SendAsync(HttpMethod.Put, request.BuildURL(), request.Records).ConfigureAwait(false));
         }
 
         public object DeleteRecord(APIDeleteRequest request)
@@ -142,7 +142,7 @@ namespace NorriTia.RESTAPIWrapper
 
         public async Task<object> DeleteRecordAsync(APIDeleteRequest request)
         {
-            return AsList(await SendAsync(HttpMethod.Delete, request.BuildURL())).FirstOrDefault();
+            return AsList(await SendAsync(HttpMethod.Delete, request.BuildURL()).ConfigureAwait(false)).FirstOrDefault();
         }
 
         public IEnumerable<object> DeleteCollection(APIDeleteRequest request)
@@ -152,12 +152,12 @@ namespace NorriTia.RESTAPIWrapper
 
         public async Task<IEnumerable<object>> DeleteCollectionAsync(APIDeleteRequest request)
         {
-            return AsList(await SendAsync(HttpMethod.Delete, request.BuildURL()));
+            return AsList(await SendAsync(HttpMethod.Delete, request.BuildURL()).ConfigureAwait(false));
         }
 
         public async Task<IEnumerable<object>> CopyRecord(APICopyRequest query)
         {
-            return AsList(await SendAsync(HttpMethod.Post, query.BuildUrl(), query.Pattern));
+            return AsList(await SendAsync(HttpMethod.Post, query.BuildUrl(), query.Pattern).ConfigureAwait(false));
         }
 
         public T DynamicToType<T>(object obj)
@@ -181,7 +181,7 @@ namespace NorriTia.RESTAPIWrapper
 
         public async Task<object> PostFileAsync(APIFilePostRequest request)
         {
-            return await SendAsync(HttpMethod.Post, request.BuildURL(), request.AsHttpContent());
+            return await SendAsync(HttpMethod.Post, request.BuildURL(), request.AsHttpContent()).ConfigureAwait(false);
         }
 
         public IEnumerable<object> GetRecordFiles(APIFileQueryRequest request)
@@ -191,7 +191,7 @@ namespace NorriTia.RESTAPIWrapper
 
         public async Task<IEnumerable<object>> GetRecordFilesAsync(APIFileQueryRequest request)
         {
-            return AsList(await SendAsync(HttpMethod.Get, request.BuildURL()));
+            return AsList(await SendAsync(HttpMethod.Get, request.BuildURL()).ConfigureAwait(false));
         }
 
         public byte[] GetFile(APIGetFileRequest request)
@@ -201,10 +201,10 @@ namespace NorriTia.RESTAPIWrapper
 
         public async Task<byte[]> GetFileAsync(APIGetFileRequest request)
         {
-            using (var stream = await GetFileStreamAsync(request))
+            using (var stream = await GetFileStreamAsync(request).ConfigureAwait(false))
             using (var ms = new MemoryStream())
             {
-                await stream.CopyToAsync(ms);
+                await stream.CopyToAsync(ms).ConfigureAwait(false);
                 return ms.ToArray();
             }
         }
@@ -212,14 +212,14 @@ namespace NorriTia.RESTAPIWrapper
         public async Task<Stream> GetFileStreamAsync(APIGetFileRequest request)
         {
             // Neither the client nor the response is disposed here: the stream reads from them.
-            var response = await CreateClient(null).GetAsync(BuildAddress(request.BuildURL()), HttpCompletionOption.ResponseHeadersRead);
-            await EnsureSuccess(response);
-            return await response.Content.ReadAsStreamAsync();
+            var response = await CreateClient(null).GetAsync(BuildAddress(request.BuildURL()), HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false);
+            await EnsureSuccess(response).ConfigureAwait(false);
+            return await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
         }
 
         public async Task<object> DeleteFileAsync(APIGetFileRequest request)
         {
-            return await SendAsync(HttpMethod.Delete, request.BuildURL());
+            return await SendAsync(HttpMethod.Delete, request.BuildURL()).ConfigureAwait(false);
         }
 
         #endregion
@@ -233,7 +233,7 @@ namespace NorriTia.RESTAPIWrapper
 
         public async Task<IEnumerable<IEnumerable<object>>> ExecuteStoredProcedureAsync(APIStoredProcRequest request)
         {
-            return AsList(await SendAsync(HttpMethod.Get, request.BuildURL())).Select(AsList).ToList();
+            return AsList(await SendAsync(HttpMethod.Get, request.BuildURL()).ConfigureAwait(false)).Select(AsList).ToList();
         }
 
         public object SendMessage(APISimpleMessageRequest request)
@@ -243,7 +243,7 @@ namespace NorriTia.RESTAPIWrapper
 
         public async Task<object> SendMessageAsync(APISimpleMessageRequest request)
         {
-            return await SendAsync(HttpMethod.Post, request.BuildURL(), request.Message);
+            return await SendAsync(HttpMethod.Post, request.BuildURL(), request.Message).ConfigureAwait(false);
         }
 
         public object SendCommunication(APICommunicationRequest request)
@@ -253,7 +253,7 @@ namespace NorriTia.RESTAPIWrapper
 
         public async Task<object> SendCommunicationAsync(APICommunicationRequest request)
         {
-            return await SendAsync(HttpMethod.Post, request.BuildUrl(), request.Communication);
+            return await SendAsync(HttpMethod.Post, request.BuildUrl(), request.Communication).ConfigureAwait(false);
         }
 
         public object UpdateUser(APIUserUpdateRequest request)
@@ -263,7 +263,7 @@ namespace NorriTia.RESTAPIWrapper
 
         public async Task<object> UpdateUserAsync(APIUserUpdateRequest request)
         {
-            return AsList(await SendAsync(HttpMethod.Put, request.BuildURL(), new[] { request.Record })).FirstOrDefault();
+            return AsList(await SendAsync(HttpMethod.Put, request.BuildURL(), new[] { request.Record }).ConfigureAwait(false)).FirstOrDefault();
         }
 
         public IEnumerable<object> UpdateUsers(APIUserUpdateRequest request)
@@ -273,7 +273,7 @@ namespace NorriTia.RESTAPIWrapper
 
         public async Task<IEnumerable<object>> UpdateUsersAsync(APIUserUpdateRequest request)
         {
-            return AsList(await SendAsync(HttpMethod.Put, request.BuildURL(), request.Records));
+            return AsList(await SendAsync(HttpMethod.Put, request.BuildURL(), request.Records).ConfigureAwait(false));
         }
 
         public object UpdateUserPassword(APIUserPasswordRequest request)
@@ -283,7 +283,7 @@ namespace NorriTia.RESTAPIWrapper
 
         public async Task<object> UpdateUserPasswordAsync(APIUserPasswordRequest request)
         {
-            return await SendAsync(HttpMethod.Post, request.BuildURL());
+            return await SendAsync(HttpMethod.Post, request.BuildURL()).ConfigureAwait(false);
         }
 
 #pragma warning disable 618
@@ -294,7 +294,7 @@ namespace NorriTia.RESTAPIWrapper
 
         public async Task<object> ChangeUserPasswordAsync(APIChangeUserPasswordRequest request)
         {
-            return await SendAsync(HttpMethod.Post, request.BuildURL());
+            return await SendAsync(HttpMethod.Post, request.BuildURL()).ConfigureAwait(false);
         }
 #pragma warning restore 618
 
@@ -305,12 +305,12 @@ namespace NorriTia.RESTAPIWrapper
 
         public async Task<IEnumerable<object>> GetTableDataAsync(APITableSearchRequest query)
         {
-            return AsList(await SendAsync(HttpMethod.Get, query.BuildUrl()));
+            return AsList(await SendAsync(HttpMethod.Get, query.BuildUrl()).ConfigureAwait(false));
         }
 
         public async Task<IEnumerable<object>> CheckUserTableAccess(string userToken, string tableName)
         {
-            return AsList(await SendAsync(HttpMethod.Get, new APITableSearchRequest { search = tableName }.BuildUrl(), null, userToken));
+            return AsList(await SendAsync(HttpMethod.Get, new APITableSearchRequest { search = tableName }.BuildUrl(), null, userToken).ConfigureAwait(false));
         }
 
         #endregion
@@ -346,10 +346,10 @@ namespace NorriTia.RESTAPIWrapper
                 {
                     request.Content = body as HttpContent ?? new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
                 }
-                using (var response = await client.SendAsync(request))
+                using (var response = await client.SendAsync(request).ConfigureAwait(false))
                 {
-                    await EnsureSuccess(response);
-                    var text = await response.Content.ReadAsStringAsync();
+                    await EnsureSuccess(response).ConfigureAwait(false);
+                    var text = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                     return string.IsNullOrWhiteSpace(text) ? null : JToken.Parse(text);
                 }
             }
@@ -364,7 +364,7 @@ namespace NorriTia.RESTAPIWrapper
             ApiError error = null;
             try
             {
-                error = JsonConvert.DeserializeObject<ApiError>(await response.Content.ReadAsStringAsync());
+                error = JsonConvert.DeserializeObject<ApiError>(await response.Content.ReadAsStringAsync().ConfigureAwait(false));
             }
             catch (JsonException)
             {
