@@ -120,6 +120,8 @@ namespace BackEnd.Tests
         [Fact]
         public void BlockingCall_ReturnsUnderTheCallersContext()
         {
+            var logger = new ListLogger();
+            _api.Logger = logger;
             var call = Task.Factory.StartNew(() =>
             {
                 SynchronizationContext.SetSynchronizationContext(new CallingThreadContext());
@@ -127,6 +129,7 @@ namespace BackEnd.Tests
             }, TaskCreationOptions.LongRunning);
             Assert.True(call.Wait(TimeSpan.FromSeconds(10)));
             Assert.Equal(2, call.Result);
+            Assert.NotEmpty(logger.Lines);
         }
 
         [Fact]

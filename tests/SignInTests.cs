@@ -85,13 +85,14 @@ namespace BackEnd.Tests
         }
 
         [Fact]
-        public void VerifyUserDomain_RefusesAnotherHostOfTheSameDomain()
+        public void VerifyUserDomain_RefusesAnotherHostOrSaasDomain()
         {
             var manager = Manager("signin");
             Assert.True(manager.VerifyUserDomain(new UserInfo { HostName = "signin", SaasDomainId = 5 }, true));
             var other = new UserInfo { HostName = "elsewhere", SaasDomainId = 5 };
             Assert.False(manager.VerifyUserDomain(other, false));
             Assert.Throws<SecurityException>(() => manager.VerifyUserDomain(other, true));
+            Assert.False(manager.VerifyUserDomain(new UserInfo { HostName = "signin", SaasDomainId = 99 }, false));
         }
 
         [Fact]

@@ -24,14 +24,14 @@ namespace NorriTia.RESTAPIWrapper
             {
                 // The request is sent before anything is logged, so a failed send logs only the
                 // exception, not the request.
-                var response = await base.SendAsync(request, cancellationToken);
+                var response = await base.SendAsync(request, cancellationToken).ConfigureAwait(false);
                 this.Logger.Write(string.Format("Request: {0}", request));
                 if (request.Content != null)
                 {
                     // Request content is copied into a memory stream and read back from the start,
                     // so the text is logged after the request has gone out.
                     Stream ms = new MemoryStream();
-                    await request.Content.CopyToAsync(ms);
+                    await request.Content.CopyToAsync(ms).ConfigureAwait(false);
                     ms.Seek(0, SeekOrigin.Begin);
                     var sr = new StreamReader(ms);
                     var text = sr.ReadToEnd();

@@ -375,9 +375,8 @@ namespace NorriTia.RESTAPIWrapper {
             int? saasDomainId = EndpointProvider.Domain.SaasDomainId;
             string hostName = EndpointProvider.Domain.HostName;
 
-            // This returns false only when the host names differ while SaasDomainId is equal. Any
-            // pair with different SaasDomainId values returns true.
-            if (userInfo.HostName != hostName && userInfo.SaasDomainId == saasDomainId) {
+            // This returns true only when both the host name and SaasDomainId match this domain's.
+            if (userInfo.HostName != hostName || userInfo.SaasDomainId != saasDomainId) {
                 if (throwIfMismatch) {
                     throw new SecurityException("User domain mismatch!");
                 }
