@@ -42,6 +42,22 @@ namespace BackEnd.Tests
 
             var direct = PowerApi.CreateApiClient(new Domain { HostName = "direct", OAuthBaseAddress = new Uri(Platform.Root + "/oauth/.well-known/openid-configuration") });
             Assert.Equal(new Uri(Platform.Root + "/oauth/userinfo"), direct.EndpointProvider.UserInfoAddress);
+
+            // A host that shadow-copies its assemblies, as a web app's does, still finds the domain.
+            var shadowed = AppDomain.CreateDomain("shadowed", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ShadowCopyFiles = "true" });
+            try
+            {
+                shadowed.DoCallBack(CreateTestHostClient);
+            }
+            finally
+            {
+                AppDomain.Unload(shadowed);
+            }
+        }
+
+        private static void CreateTestHostClient()
+        {
+            PowerApi.CreateApiClient("testhost");
         }
 
         [Fact]
@@ -191,9 +207,13 @@ namespace BackEnd.Tests
             Assert.Equal("Janie", (string)((dynamic)_api.GetRecord(new APIQueryRequest { Table = "Users", RecordID = 1 })).Nickname);
 
 #pragma warning disable 618
-            _api.ChangeUserPassword(new APIChangeUserPasswordRequest { userId = 1, oldPassword = "pass1", newPassword = "pass2" });
+            var change = new APIChangeUserPasswordRequest { userId = 1, oldPassword = "pass1", newPassword = "pass2" };
+            Assert.DoesNotContain("pass2", change.BuildURL());
+            _api.ChangeUserPassword(change);
 #pragma warning restore 618
-            _api.UpdateUserPassword(new APIUserPasswordRequest { UserId = 1, OldPassword = "pass2", NewPassword = "pass1" });
+            var request = new APIUserPasswordRequest { UserId = 1, OldPassword = "pass2", NewPassword = "pass1" };
+            Assert.DoesNotContain("pass1", request.BuildURL());
+            _api.UpdateUserPassword(request);
         }
 
         [Fact]
@@ -208,6 +228,7 @@ namespace BackEnd.Tests
         {
             var tables = _api.GetTableDataAsync(new APITableSearchRequest { search = "house" }).Result;
             Assert.Equal("Households", (string)((dynamic)tables.Single()).Table_Name);
+            Assert.Empty(_api.GetTableDataAsync(new APITableSearchRequest { search = "house#2" }).Result);
 
             var userToken = _api.EndpointProvider.GetUserAccessToken("jdoe", "pass1");
             Assert.Single(_api.CheckUserTableAccess(userToken, "Contacts").Result);
@@ -224,6 +245,22 @@ namespace BackEnd.Tests
             Assert.Contains(logger.Lines, l => l.StartsWith("Request: Method: POST", StringComparison.Ordinal));
             Assert.Contains(logger.Lines, l => l.Contains("logged"));
             Assert.Contains(logger.Lines, l => l.StartsWith("Response: StatusCode: 200", StringComparison.Ordinal));
+
+            // A body that can be read only once, such as an upload's stream, is sent and logged.
+            using (var client = new HttpClient(new LoggingHandler(logger)))
+            using (var request = new HttpRequestMessage(HttpMethod.Post, Platform.Root + "/api/tables/Notes") { Content = new StreamContent(new OneWayStream(Encoding.UTF8.GetBytes("[{\"Text\":\"streamed\"}]"))) })
+            {
+                request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", _api.EndpointProvider.GetAccessToken());
+                request.Content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
+                Assert.True(client.SendAsync(request).Result.IsSuccessStatusCode);
+            }
+            Assert.Contains(logger.Lines, l => l.Contains("streamed"));
+        }
+
+        private sealed class OneWayStream : MemoryStream
+        {
+            public OneWayStream(byte[] data) : base(data) { }
+            public override bool CanSeek => false;
         }
     }
 }

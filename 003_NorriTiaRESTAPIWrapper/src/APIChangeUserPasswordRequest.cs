@@ -1,6 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
-using System.Web;
+using System.Net.Http;
 
 namespace NorriTia.RESTAPIWrapper
 {
@@ -21,19 +22,20 @@ namespace NorriTia.RESTAPIWrapper
 
         public string BuildURL()
         {
-            var result = string.Empty;
-            var additionalParams = string.Empty;
+            return string.Format(CultureInfo.InvariantCulture, "{0}/{1}/set-password", Entity, this.userId);
+        }
 
-            result = string.Format(CultureInfo.InvariantCulture, "{0}/{1}/set-password", Entity, this.userId);            
-
-            result += "?";
-
-            additionalParams += string.Format(CultureInfo.InvariantCulture, "$newPassword={0}", HttpUtility.UrlEncode(newPassword));
+        /// <summary>
+        /// The passwords, sent as a form body so that they stay out of the URL.
+        /// </summary>
+        public HttpContent AsHttpContent()
+        {
+            var form = new Dictionary<string, string> { { "$newPassword", newPassword } };
             if (!string.IsNullOrWhiteSpace(this.oldPassword))
             {
-                additionalParams += string.Format(CultureInfo.InvariantCulture, "&$oldPassword={0}", HttpUtility.UrlEncode(oldPassword));
+                form["$oldPassword"] = oldPassword;
             }
-            return result + additionalParams;
+            return new FormUrlEncodedContent(form);
         }
 
     }

@@ -24,7 +24,7 @@ namespace NorriTia.RESTAPIWrapper
 
             if (!string.IsNullOrWhiteSpace(search))
             {
-                additionalParams += string.Format(CultureInfo.InvariantCulture, "&$search={0}", search);
+                additionalParams += string.Format(CultureInfo.InvariantCulture, "&$search={0}", HttpUtility.UrlEncode(search));
             }
 
             return result + additionalParams.Trim('&');

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Globalization;
-using System.Web;
+using System.Net.Http;
 
 namespace NorriTia.RESTAPIWrapper
 {
@@ -38,7 +38,7 @@ namespace NorriTia.RESTAPIWrapper
         public override string BuildURL()
         {
 
-            if (UserId == 0)
+            if (UserId.GetValueOrDefault() == 0)
             {
                 throw new ArgumentException("User id must be set!");
             }
@@ -46,12 +46,20 @@ namespace NorriTia.RESTAPIWrapper
             {
                 throw new ArgumentException("New password can't be null or empty!");
             }
-            var url = string.Format(CultureInfo.InvariantCulture, "{0}/set-password?$newPassword={1}", base.BuildURL(), HttpUtility.UrlEncode(NewPassword));
+            return string.Format(CultureInfo.InvariantCulture, "{0}/set-password", base.BuildURL());
+        }
+
+        /// <summary>
+        /// The passwords, sent as a form body so that they stay out of the URL.
+        /// </summary>
+        public HttpContent AsHttpContent()
+        {
+            var form = new Dictionary<string, string> { { "$newPassword", NewPassword } };
             if (!string.IsNullOrEmpty(OldPassword))
             {
-                url = url + "&$oldPassword=" + HttpUtility.UrlEncode(OldPassword);
+                form["$oldPassword"] = OldPassword;
             }
-            return url;
+            return new FormUrlEncodedContent(form);
         }
     }
 }

@@ -1,3 +1,4 @@
+using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.IO;
@@ -15,9 +16,9 @@ namespace NorriTia.RESTAPIWrapper
         /// </summary>
         protected override string GetDomainDataPath()
         {
-            // The folder sits beside the executing assembly, so the result depends on where the
-            // runtime loaded this DLL from.
-            var ai = new FileInfo(Assembly.GetExecutingAssembly().Location);
+            // The folder sits beside the executing assembly's original file (its CodeBase), not
+            // the shadow copy that a web host may have loaded it from.
+            var ai = new FileInfo(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath);
             return string.Format(CultureInfo.InvariantCulture,"{0}\\{1}", ai.DirectoryName, DOMAIN_DATA_FOLDER);
         }
     }

@@ -22,6 +22,12 @@ namespace NorriTia.RESTAPIWrapper
         {
             try
             {
+                // The request content is buffered first, so that a body that can be read only once
+                // can still be read back for the log after it has been sent.
+                if (request.Content != null)
+                {
+                    await request.Content.LoadIntoBufferAsync().ConfigureAwait(false);
+                }
                 // The request is sent before anything is logged, so a failed send logs only the
                 // exception, not the request.
                 var response = await base.SendAsync(request, cancellationToken).ConfigureAwait(false);

@@ -173,8 +173,7 @@ namespace NorriTia.RESTAPIWrapper {
                 // POST data to the token URL
                 using (var response = await client.PostAsync(EndpointProvider.Domain.TokenUrl, new FormUrlEncodedContent(formPost))) {
                     if (response.IsSuccessStatusCode) {
-                        // The body is read with a blocking .Result even inside this async method.
-                        var data = response.Content.ReadAsAsync<dynamic>().Result;
+                        var data = await response.Content.ReadAsAsync<dynamic>();
                         string accessToken = data["access_token"].ToString();
                         var userInfo = GetUserInfo(accessToken);
                         return userInfo;
@@ -261,19 +260,21 @@ namespace NorriTia.RESTAPIWrapper {
                 throw new ArgumentNullException("authToken");
             }
             UserInfo userInfo = null;
-            var httpClient = new HttpClient {
+            using (var httpClient = new HttpClient {
                 DefaultRequestHeaders = { Authorization = new AuthenticationHeaderValue("Bearer", accessToken) }
-            };
-            // The request is blocked on synchronously, with the bearer token set as the default
-            // Authorization header.
-            var result = httpClient.GetAsync(EndpointProvider.UserInfoAddress).Result;
-            if (result.IsSuccessStatusCode) {
-                dynamic apiResult = result.Content.ReadAsAsync<dynamic>().Result;
-                userInfo = ParseUserInfo(apiResult, accessToken);
-            } else {
-                // Any non-success status becomes this generic Exception; the Authenticate
-                // overloads turn it into null.
-                throw new Exception("Failed to get UserInfo");
+            }) {
+                // The request is blocked on synchronously, with the bearer token set as the default
+                // Authorization header.
+                using (var result = httpClient.GetAsync(EndpointProvider.UserInfoAddress).Result) {
+                    if (result.IsSuccessStatusCode) {
+                        dynamic apiResult = result.Content.ReadAsAsync<dynamic>().Result;
+                        userInfo = ParseUserInfo(apiResult, accessToken);
+                    } else {
+                        // Any non-success status becomes this generic Exception; the Authenticate
+                        // overloads turn it into null.
+                        throw new Exception("Failed to get UserInfo");
+                    }
+                }
             }
             return userInfo;
         }
@@ -343,19 +344,21 @@ namespace NorriTia.RESTAPIWrapper {
                 throw new ArgumentNullException("authorizationState.AccessToken");
             }
             UserInfo userInfo = null;
-            var httpClient = new HttpClient {
+            using (var httpClient = new HttpClient {
                 DefaultRequestHeaders = { Authorization = new AuthenticationHeaderValue("Bearer", authorizationState.AccessToken) }
-            };
-            var result = httpClient.GetAsync(EndpointProvider.UserInfoAddress).Result;
-            if (result.IsSuccessStatusCode) {
-                dynamic apiResult = result.Content.ReadAsAsync<dynamic>().Result;
-                userInfo = ParseUserInfo(apiResult, authorizationState.AccessToken);
-                // ParseUserInfo was called without these values, so they are overwritten from the
-                // authorization state.
-                userInfo.RefreshToken = authorizationState.RefreshToken;
-                userInfo.AccessTokenExpiration = authorizationState.AccessTokenExpirationUtc;
-            } else {
-                throw new Exception("Failed to get UserInfo");
+            }) {
+                using (var result = httpClient.GetAsync(EndpointProvider.UserInfoAddress).Result) {
+                    if (result.IsSuccessStatusCode) {
+                        dynamic apiResult = result.Content.ReadAsAsync<dynamic>().Result;
+                        userInfo = ParseUserInfo(apiResult, authorizationState.AccessToken);
+                        // ParseUserInfo was called without these values, so they are overwritten from the
+                        // authorization state.
+                        userInfo.RefreshToken = authorizationState.RefreshToken;
+                        userInfo.AccessTokenExpiration = authorizationState.AccessTokenExpirationUtc;
+                    } else {
+                        throw new Exception("Failed to get UserInfo");
+                    }
+                }
             }
             return userInfo;
         }

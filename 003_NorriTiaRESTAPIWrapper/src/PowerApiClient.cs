@@ -283,7 +283,7 @@ namespace NorriTia.RESTAPIWrapper
 
         public async Task<object> UpdateUserPasswordAsync(APIUserPasswordRequest request)
         {
-            return await SendAsync(HttpMethod.Post, request.BuildURL()).ConfigureAwait(false);
+            return await SendAsync(HttpMethod.Post, request.BuildURL(), request.AsHttpContent()).ConfigureAwait(false);
         }
 
 #pragma warning disable 618
@@ -294,7 +294,7 @@ namespace NorriTia.RESTAPIWrapper
 
         public async Task<object> ChangeUserPasswordAsync(APIChangeUserPasswordRequest request)
         {
-            return await SendAsync(HttpMethod.Post, request.BuildURL()).ConfigureAwait(false);
+            return await SendAsync(HttpMethod.Post, request.BuildURL(), request.AsHttpContent()).ConfigureAwait(false);
         }
 #pragma warning restore 618
 

@@ -196,7 +196,7 @@ namespace PlatformServer
                 case "users":
                     if (segments.Length == 3 && segments[2] == "set-password")
                     {
-                        return SetPassword(Find("Users", segments[1]), query);
+                        return SetPassword(Find("Users", segments[1]), ReadForm(request));
                     }
                     return Update("Users", (JArray)ReadJson(request));
                 case "recurrence":
@@ -297,13 +297,13 @@ namespace PlatformServer
             return info;
         }
 
-        private static JObject SetPassword(JObject user, NameValueCollection query)
+        private static JObject SetPassword(JObject user, NameValueCollection form)
         {
-            if (query["$oldPassword"] != null && query["$oldPassword"] != (string)user["Password"])
+            if (form["$oldPassword"] != null && form["$oldPassword"] != (string)user["Password"])
             {
                 throw new ApiException(HttpStatusCode.BadRequest, "The old password is incorrect.");
             }
-            user["Password"] = query["$newPassword"];
+            user["Password"] = form["$newPassword"];
             return new JObject { ["User_ID"] = user["User_ID"] };
         }
 
