@@ -47,21 +47,21 @@ namespace CheckinManager.PrintService
                 // again.
                 _host = WebApp.Start(Properties.Settings.Default.BaseUri, app =>
                 {
-                    // The configuration is disposed when this setup lambda returns.
-                    using (HttpConfiguration config = new HttpConfiguration())
-                    {
-                        // Remove XML formatter as a supported media type
-                        config.Formatters.Remove(config.Formatters.XmlFormatter);
+                    // The configuration lives as long as the host, whose Web API server disposes it
+                    // when the host is disposed.
+                    HttpConfiguration config = new HttpConfiguration();
 
-                        // Configure Web API Routes:                        
-                        config.Routes.MapHttpRoute("Default", "{controller}/{action}");
+                    // Remove XML formatter as a supported media type
+                    config.Formatters.Remove(config.Formatters.XmlFormatter);
 
-                        config.EnableCors(new CorsPolicyProvider());
-                        // Replaces the default engine so that wildcard origins are honoured.
-                        config.SetCorsEngine(new WildcardCorsEngine());
+                    // Configure Web API Routes:                        
+                    config.Routes.MapHttpRoute("Default", "{controller}/{action}");
 
-                        app.UseWebApi(config);
-                    }
+                    config.EnableCors(new CorsPolicyProvider());
+                    // Replaces the default engine so that wildcard origins are honoured.
+                    config.SetCorsEngine(new WildcardCorsEngine());
+
+                    app.UseWebApi(config);
                 });
             }
 

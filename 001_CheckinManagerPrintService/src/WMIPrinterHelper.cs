@@ -28,7 +28,7 @@ namespace CheckinManager.PrintService
         /// <param name="sPrinterName">The name (as shown in the printers control panel) of the printer</param>
         public static PrinterStatuses GetPrinterInfo(string sPrinterName)
         {
-            PrinterStatuses printerStatus = PrinterStatuses.Ok;
+            PrinterStatuses printerStatus = PrinterStatuses.Error;
 
             // A new scope is created and connected on every call, so the static field only ever
             // holds the most recent connection.
@@ -92,7 +92,7 @@ namespace CheckinManager.PrintService
 
             }
 
-            // With no matching printer the loop never runs and the result stays Ok.
+            // With no matching printer the loop never runs and the result stays Error.
             return printerStatus;
         }
     }
