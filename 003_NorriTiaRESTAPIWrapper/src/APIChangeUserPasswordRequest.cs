@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Globalization;
 using System.Net.Http;
 
@@ -30,12 +29,7 @@ namespace NorriTia.RESTAPIWrapper
         /// </summary>
         public HttpContent AsHttpContent()
         {
-            var form = new Dictionary<string, string> { { "$newPassword", newPassword } };
-            if (!string.IsNullOrWhiteSpace(this.oldPassword))
-            {
-                form["$oldPassword"] = oldPassword;
-            }
-            return new FormUrlEncodedContent(form);
+            return new APIUserPasswordRequest { NewPassword = newPassword, OldPassword = string.IsNullOrWhiteSpace(this.oldPassword) ? null : oldPassword }.AsHttpContent();
         }
 
     }
