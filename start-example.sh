@@ -5,7 +5,7 @@
 # app runs under Mono's FastCGI server from the same xsp sources, behind nginx.
 set -euo pipefail
 root="$(cd "$(dirname "$0")" && pwd)"
-example="$root/003_NorriTiaRESTAPIWrapper/example"
+example="$root/NorriTia.RESTAPIWrapper/example"
 run="$root/run/example"
 mkdir -p "$run"
 
@@ -15,7 +15,7 @@ done
 
 dotnet build "$root/BackEnd.slnx" -v q -nologo
 mkdir -p "$example/bin"
-cp "$root/003_NorriTiaRESTAPIWrapper/bin/Debug/net48/"*.dll "$example/bin/"
+cp "$root/NorriTia.RESTAPIWrapper/bin/Debug/net48/"*.dll "$example/bin/"
 
 cat > "$run/nginx.conf" <<CONF
 pid $run/nginx.pid;

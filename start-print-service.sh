@@ -8,7 +8,7 @@ run="$root/run"
 mkdir -p "$run/eventlog"
 
 dotnet build "$root/BackEnd.slnx" -v q -nologo
-bin="$root/001_CheckinManagerPrintService/bin/Debug/net48"
+bin="$root/CheckinManager.PrintService/bin/Debug/net48"
 platform="$root/stubs/PlatformServer/bin/Debug/net48/PlatformServer.exe"
 
 lpstat -p PDF >/dev/null 2>&1 || { pgrep -x cupsd >/dev/null || cupsd; sleep 2; lpadmin -p PDF -v cups-pdf:/ -E -m lsb/usr/cups-pdf/CUPS-PDF_opt.ppd; }
@@ -40,9 +40,9 @@ XML
 settings="${XDG_DATA_HOME:-$HOME/.local/share}/CheckinManager.PrintService/CheckinManager.PrintService.exe_Url_$(printf 'file://%s' "$bin/CheckinManager.PrintService.exe" | sha1sum | cut -d' ' -f1)"
 mkdir -p "$settings"
 sed -e 's#<value />#<value>printhost</value>#' -e 's#saasqa.portal.example</value>#saasqa.portal.example,https://*.example.org</value>#' \
-  "$root/001_CheckinManagerPrintService/App.config" > "$settings/user.config"
+  "$root/CheckinManager.PrintService/App.config" > "$settings/user.config"
 
-mono "$platform" 18081 "$root/001_CheckinManagerPrintService/platform-seed.json" &
+mono "$platform" 18081 "$root/CheckinManager.PrintService/platform-seed.json" &
 platform_pid=$!
 trap 'kill $platform_pid 2>/dev/null' EXIT
 
