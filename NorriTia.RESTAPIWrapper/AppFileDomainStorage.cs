@@ -18,8 +18,8 @@ namespace NorriTia.RESTAPIWrapper
         {
             // The folder sits beside the executing assembly's original file (its CodeBase), not
             // the shadow copy that a web host may have loaded it from.
-            var ai = new FileInfo(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath);
-            return string.Format(CultureInfo.InvariantCulture,"{0}\\{1}", ai.DirectoryName, DOMAIN_DATA_FOLDER);
+            var assemblyFile = new FileInfo(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath);
+            return string.Format(CultureInfo.InvariantCulture,"{0}\\{1}", assemblyFile.DirectoryName, DOMAIN_DATA_FOLDER);
         }
     }
 }

@@ -43,10 +43,9 @@ namespace NorriTia.RESTAPIWrapper
         /// <param name="hostName">Domain host name</param>
         public string GetDomainFolder(string hostName)
         {
-            string s = GetDomainDataPath();
             // The host name is joined unchecked with a backslash separator, so a value containing
             // path characters changes which folder is addressed.
-            return string.Format(CultureInfo.InvariantCulture, "{0}\\{1}", s, hostName);
+            return string.Format(CultureInfo.InvariantCulture, "{0}\\{1}", GetDomainDataPath(), hostName);
         }
 
         /// <summary>
@@ -66,10 +65,9 @@ namespace NorriTia.RESTAPIWrapper
         /// <param name="hostName">Domain host name</param>
         public IDomainConfigReader GetConfig(string hostName)
         {
-            string s = GetDomainFolder(hostName);
             // The reader is only given the path here; this method does not check that the file
             // exists.
-            return new DomainConfigReader(string.Format(CultureInfo.InvariantCulture, "{0}\\{1}", s, CONFIG_FILE_NAME));
+            return new DomainConfigReader(string.Format(CultureInfo.InvariantCulture, "{0}\\{1}", GetDomainFolder(hostName), CONFIG_FILE_NAME));
         }
     }
 }

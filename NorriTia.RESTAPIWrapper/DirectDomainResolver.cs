@@ -60,20 +60,17 @@ namespace NorriTia.RESTAPIWrapper
                 // If cache entry not found, create it.
                 if (null == cacheEntry)
                 {
-
-                    var discomodel=CurrentDomain;
-
                     using (WebClient wc = new WebClient())
                     {
-                        string raw = wc.DownloadString(discomodel.OAuthBaseAddress);
+                        string raw = wc.DownloadString(CurrentDomain.OAuthBaseAddress);
                         
-                        discomodel.OAuthDiscoveryModel = JsonConvert.DeserializeObject<OAuthDiscoveryModel>(raw);
+                        CurrentDomain.OAuthDiscoveryModel = JsonConvert.DeserializeObject<OAuthDiscoveryModel>(raw);
                     }
 
 
                     // Store domain in cache.
-                    Cache.Set(domainCacheKey, discomodel);
-                    cacheEntry = discomodel;
+                    Cache.Set(domainCacheKey, CurrentDomain);
+                    cacheEntry = CurrentDomain;
                     
                 }
             }

@@ -56,8 +56,8 @@ namespace NorriTia.RESTAPIWrapper
                 if (token.Expiration < DateTime.UtcNow)
                 {
                     WebServerClient client = new WebServerClient(new AuthorizationServerDescription() { AuthorizationEndpoint = _domain.AuthorizationUrl, TokenEndpoint = _domain.TokenUrl }, _domain.OAuthClientId, _domain.OAuthClientSecret);
-                    string[] data = new string[] { "http://www.platform.example/dataplatform/scopes/all" };
-                    IAuthorizationState state = client.GetClientAccessToken(data);
+                    string[] scopes = new string[] { "http://www.platform.example/dataplatform/scopes/all" };
+                    IAuthorizationState state = client.GetClientAccessToken(scopes);
                     // A response without an expiry is rejected because the cache cannot decide
                     // when to fetch again without one; nothing is cached when this throws.
                     if (state == null || state.AccessToken == null || !state.AccessTokenExpirationUtc.HasValue)

@@ -54,8 +54,7 @@ namespace NorriTia.RESTAPIWrapper
                 using (var wc = new WebClient())
                 {
                     // get the OAuth discovery info JSON and parse deserialize into an object and set it on the Domain object
-                    OAuthDiscoveryModel discoveryModel = JsonConvert.DeserializeObject<OAuthDiscoveryModel>(wc.DownloadString(domain.OAuthBaseAddress));
-                    domain.OAuthDiscoveryModel = discoveryModel;
+                    domain.OAuthDiscoveryModel = JsonConvert.DeserializeObject<OAuthDiscoveryModel>(wc.DownloadString(domain.OAuthBaseAddress));
                 }
             }
             else
