@@ -28,7 +28,6 @@ namespace CheckinManager.PrintService
         /// <returns></returns>
         public static string Sign(string base64Image, DateTime timestamp)
         {
-            string key = PRINT_ENC_KEY;
             // The timestamp is formatted to whole seconds with no time zone, so both sides must
             // agree on the clock kind and the precision.
             string message = string.Format(CultureInfo.InvariantCulture, "{0:yyyy-MM-ddTHH:mm:ss}:{1}", timestamp, base64Image);
@@ -37,7 +36,7 @@ namespace CheckinManager.PrintService
             // base64 and ASCII.
             ASCIIEncoding encoding = new ASCIIEncoding();
 
-            using (HMACSHA1 hmac = new HMACSHA1(encoding.GetBytes(key)))  //the standard HMAC-SHA-1 algorithm SHA1
+            using (HMACSHA1 hmac = new HMACSHA1(encoding.GetBytes(PRINT_ENC_KEY)))  //the standard HMAC-SHA-1 algorithm SHA1
             {
                 byte[] messageBytes = encoding.GetBytes(message);
                 byte[] hashmessage = hmac.ComputeHash(messageBytes);

@@ -146,7 +146,7 @@ namespace CheckinManager.PrintService
         private void InitializeComponent()
         {
             components = new System.ComponentModel.Container();
-            this.ServiceName = "NorriTia Checkin Print Service";
+            this.ServiceName = PrintServiceName;
         }
 
         #endregion
